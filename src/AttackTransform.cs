@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class AttackTransform : MonoBehaviour {
+
+	[SerializeField] public int priority;
+}
