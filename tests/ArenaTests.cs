@@ -112,6 +112,13 @@ public class ArenaTests
         Assert.Single(Sent(other, "ShowMagnetPickup"));
         Assert.Empty(Magnets());
         Assert.Equal(2, Xp());
+
+        //An AI's pickup: its XP, by the multiplier, and not the tutorial's count.
+        xp = scene.Pickups(State.XP)[0];
+        arena.photonView.Receive("PickUpXp", xp.xInd, xp.zInd, PhotonNetwork.player, 7, 2, LocalViewID(), false);
+        Assert.Equal(2, MatchManager.Instance().aiXp[7]);
+        Assert.Equal(2, Xp());
+        Assert.Equal(2, TutorialManager.Current().pickups);
     }
 
     [Fact]
@@ -133,11 +140,11 @@ public class ArenaTests
         Begin();
         ArenaScene.Play(14.5f);
         PickupXP[] xp = scene.Pickups(State.XP), health = scene.Pickups(State.HEALTH);
+        //Each change is seen: a count the arena misses leaves a pickup short after the top-up, or one over.
         Toggle(xp[0], State.HEALTH);
-        Toggle(health[0], State.XP);
+        Toggle(health[0], State.OFF);
         Toggle(health[1], State.XP);
         Toggle(xp[1], State.OFF);
-        Toggle(health[2], State.OFF);
         Toggle(xp[2], State.XP);
         ArenaScene.Play(5f);
         Assert.Equal(160, scene.Pickups(State.XP).Length);
