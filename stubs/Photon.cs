@@ -19,12 +19,10 @@ public class PhotonPlayer
     {
         ID = id;
     }
-
-    public override string ToString() => "Player " + ID;
 }
 
 /// <summary>An RPC sent to another player.</summary>
-public record SentRpc(PhotonPlayer player, int viewID, string method, object[] args);
+public record SentRpc(PhotonPlayer player, string method, object[] args);
 
 public class PhotonView : MonoBehaviour
 {
@@ -58,7 +56,7 @@ public class PhotonView : MonoBehaviour
         if (targetPlayer == PhotonNetwork.player)
             Receive(methodName, parameters);
         else
-            PhotonNetwork.sent.Add(new SentRpc(targetPlayer, viewID, methodName, parameters));
+            PhotonNetwork.sent.Add(new SentRpc(targetPlayer, methodName, parameters));
     }
 
     /// <summary>Start: an RPC arriving for this view, run on the [PunRPC] method of that name.</summary>
