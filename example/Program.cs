@@ -14,7 +14,7 @@ Console.WriteLine($"Gameplay start: XP grid of {pickups.Max(p => p.xInd) + 1} x 
 void Count(string when) => Console.WriteLine($"  {when}: {scene.Pickups().Count(p => p.state != PickupXP.State.OFF)} on, {scene.Pickups(PickupXP.State.HEALTH).Length} of them health; spawn sounds played: {AudioSource.played.Count}");
 Count("after seeding");
 NetworkedPlayer player = ArenaScene.LocalPlayer();
-Console.WriteLine($"Player spawned at {player.transform.position} (spawn point {scene.spawnPoints.ToList().FindIndex(s => Vector3.Distance(s.transform.position, player.transform.position) == 0f)}), point locked: {scene.spawnPoints.Count(s => !s.Reserve())} of {scene.spawnPoints.Length}, alive before 3 s: {player.IsAlive()}");
+Console.WriteLine($"Player spawned at {player.transform.position} (spawn point {scene.SpawnPointAt(player.transform.position)}), point locked: {scene.spawnPoints.Count(s => !s.Reserve())} of {scene.spawnPoints.Length}, alive before 3 s: {player.IsAlive()}");
 
 ArenaScene.Play(14.5f);
 Count("after the first regeneration (at 10 s, now 14.5 s)");

@@ -59,7 +59,7 @@ public class ArenaTests
     {
         Begin();
         Vector3 spawned = ArenaScene.LocalPlayer().transform.position;
-        Assert.Contains(scene.spawnPoints, s => Vector3.Distance(s.transform.position, spawned) == 0f);
+        Assert.InRange(scene.SpawnPointAt(spawned), 0, 3);
         PickupXP[] pickups = scene.Pickups();
         Assert.InRange(pickups.Length, 200, 300);
         Assert.All(pickups, p => Assert.True(NavMesh.SamplePosition(p.transform.position, out _, 0.1f, NavMesh.AllAreas)));
@@ -252,11 +252,11 @@ public class ArenaTests
         Begin();
         PhotonPlayer other = PhotonNetwork.Join();
         Transform player = ArenaScene.LocalPlayer().transform;
-        List<int> used = new List<int> { scene.spawnPoints.ToList().FindIndex(s => Vector3.Distance(s.transform.position, player.position) == 0f) };
+        List<int> used = new List<int> { scene.SpawnPointAt(player.position) };
         for (int i = 0; i < 4; i++)
         {
             arena.photonView.Receive("RequestSpawn", LocalViewID());
-            used.Add(scene.spawnPoints.ToList().FindIndex(s => Vector3.Distance(s.transform.position, player.position) == 0f));
+            used.Add(scene.SpawnPointAt(player.position));
         }
         Assert.Equal(4, used.Take(4).Distinct().Count());
         Assert.InRange(used[4], 0, 3);
