@@ -241,7 +241,7 @@ public class Arena : Photon.PunBehaviour
         NavMeshHit hit = new NavMeshHit();
         PickupXP newSpawn;
         int xInd = 0, zInd = 0;
-        int xSize = Mathf.CeilToInt(1f / xIncrAmt), zSize = Mathf.CeilToInt(1f / zIncrAmt);
+        int xSize = Mathf.CeilToInt(1f / xIncrAmt) + 1, zSize = Mathf.CeilToInt(1f / zIncrAmt) + 1;
 
         //Setup grid to store PickupXP grid positions (easier for later regeneration logic)
         xpGrid = new PickupXP[xSize, zSize];
@@ -622,7 +622,8 @@ public class Arena : Photon.PunBehaviour
                 yield break;
             }
 
-            while (true)
+            //Search until a cell is free; none may be left when every cell is on.
+            while (xpPickups.Exists(p => !p.gameObject.activeSelf))
             {
                 int unX = UnityEngine.Random.Range(0, xpGrid.GetLength(0));
                 int unZ = UnityEngine.Random.Range(0, xpGrid.GetLength(1));

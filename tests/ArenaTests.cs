@@ -81,6 +81,18 @@ public class ArenaTests
         Assert.Equal(159, scene.Pickups(State.XP).Length);
         ArenaScene.Play(15f);
         Assert.Equal(160, scene.Pickups(State.XP).Length);
+
+        //A grid of whole steps holds the far corner; once all its cells are on, the top-ups end.
+        scene = ArenaScene.Load(master: false);
+        arena.photonView.Receive("ConstructXpGrid", new Vector3(-10f, 0f, -12f), new Vector3(20f, 0f, 0f), new Vector3(0f, 0f, 8f), 0.25f, 0.5f);
+        Assert.Equal(15, scene.Pickups().Length);
+        Assert.Contains(scene.Pickups(), p => Vector3.Distance(p.transform.position, new Vector3(10f, 0f, -4f)) == 0f);
+        PhotonNetwork.Leave(PhotonNetwork.masterClient);
+        ArenaScene.Play(12.5f);
+        Assert.Equal(15, On());
+        Toggle(scene.Pickups()[0], State.OFF);
+        ArenaScene.Play(1f);
+        Assert.Equal(14, On());
     }
 
     [Fact]
