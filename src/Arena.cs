@@ -173,14 +173,14 @@ public class Arena : Photon.PunBehaviour
         displaceBL -= xDisplacedOrigin;
         displaceBR -= xDisplacedOrigin;
 
-        displaceX = Quaternion.Euler(Vector3.up * 45f) * displaceX;
-        displaceFurthestX = Quaternion.Euler(Vector3.up * 45f) * displaceFurthestX;
-        displaceZ = Quaternion.Euler(Vector3.up * 45f) * displaceZ;
-        displaceFurthestZ = Quaternion.Euler(Vector3.up * 45f) * displaceFurthestZ;
-        displaceRL = Quaternion.Euler(Vector3.up * 45f) * displaceRL;
-        displaceRR = Quaternion.Euler(Vector3.up * 45f) * displaceRR;
-        displaceBL = Quaternion.Euler(Vector3.up * 45f) * displaceBL;
-        displaceBR = Quaternion.Euler(Vector3.up * 45f) * displaceBR;
+        displaceX = world45 * displaceX;
+        displaceFurthestX = world45 * displaceFurthestX;
+        displaceZ = world45 * displaceZ;
+        displaceFurthestZ = world45 * displaceFurthestZ;
+        displaceRL = world45 * displaceRL;
+        displaceRR = world45 * displaceRR;
+        displaceBL = world45 * displaceBL;
+        displaceBR = world45 * displaceBR;
 
         Bounds arenaBounds = new Bounds(displaceX, Vector3.zero);
         arenaBounds.Encapsulate(displaceFurthestX);
@@ -255,7 +255,7 @@ public class Arena : Photon.PunBehaviour
 
                 if (NavMesh.SamplePosition(xPosIter, out hit, .1f, NavMesh.AllAreas))
                 {
-                    newSpawn = Instantiate<PickupXP>(xpPickupPrefab, origin + Vector3.Lerp(Vector3.zero, xBasis, xBasisMul) + Vector3.Lerp(Vector3.zero, zBasis, zBasisMul), Quaternion.identity);
+                    newSpawn = Instantiate<PickupXP>(xpPickupPrefab, xPosIter, Quaternion.identity);
                     newSpawn.transform.SetParent(this.transform, true);
                     newSpawn.xInd = xInd;
                     newSpawn.zInd = zInd;
@@ -366,7 +366,7 @@ public class Arena : Photon.PunBehaviour
             {
                 for (int z = 0; z < xpGrid.GetLength(1); z++)
                 {
-                    ToggleXpPickup(x, z, 0, false);
+                    ToggleXpPickup(x, z, (int)PickupXP.State.OFF, false);
                 }
             }
         }
