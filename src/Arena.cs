@@ -154,9 +154,9 @@ public class Arena : Photon.PunBehaviour
         NavMesh.SamplePosition(Vector3.forward * 1000f, out hit, Mathf.Infinity, NavMesh.AllAreas);
         displaceFurthestZ = hit.position;
         NavMesh.SamplePosition((Vector3.left + Vector3.forward) * 1000f, out hit, Mathf.Infinity, NavMesh.AllAreas);
-        Vector3 displaceRL = hit.position;
+        Vector3 displaceFL = hit.position;
         NavMesh.SamplePosition((Vector3.right + Vector3.forward) * 1000f, out hit, Mathf.Infinity, NavMesh.AllAreas);
-        Vector3 displaceRR = hit.position;
+        Vector3 displaceFR = hit.position;
         NavMesh.SamplePosition((Vector3.left + Vector3.back) * 1000f, out hit, Mathf.Infinity, NavMesh.AllAreas);
         Vector3 displaceBL = hit.position;
         NavMesh.SamplePosition((Vector3.right + Vector3.back) * 1000f, out hit, Mathf.Infinity, NavMesh.AllAreas);
@@ -168,8 +168,8 @@ public class Arena : Photon.PunBehaviour
         displaceFurthestX -= xDisplacedOrigin;
         displaceZ -= xDisplacedOrigin;
         displaceFurthestZ -= xDisplacedOrigin;
-        displaceRL -= xDisplacedOrigin;
-        displaceRR -= xDisplacedOrigin;
+        displaceFL -= xDisplacedOrigin;
+        displaceFR -= xDisplacedOrigin;
         displaceBL -= xDisplacedOrigin;
         displaceBR -= xDisplacedOrigin;
 
@@ -177,8 +177,8 @@ public class Arena : Photon.PunBehaviour
         displaceFurthestX = world45 * displaceFurthestX;
         displaceZ = world45 * displaceZ;
         displaceFurthestZ = world45 * displaceFurthestZ;
-        displaceRL = world45 * displaceRL;
-        displaceRR = world45 * displaceRR;
+        displaceFL = world45 * displaceFL;
+        displaceFR = world45 * displaceFR;
         displaceBL = world45 * displaceBL;
         displaceBR = world45 * displaceBR;
 
@@ -186,8 +186,8 @@ public class Arena : Photon.PunBehaviour
         arenaBounds.Encapsulate(displaceFurthestX);
         arenaBounds.Encapsulate(displaceZ);
         arenaBounds.Encapsulate(displaceFurthestZ);
-        arenaBounds.Encapsulate(displaceRL);
-        arenaBounds.Encapsulate(displaceRR);
+        arenaBounds.Encapsulate(displaceFL);
+        arenaBounds.Encapsulate(displaceFR);
         arenaBounds.Encapsulate(displaceBL);
         arenaBounds.Encapsulate(displaceBR);
 
